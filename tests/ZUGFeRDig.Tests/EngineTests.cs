@@ -23,6 +23,7 @@ public sealed class EngineTests
         Assert.Equal("20261102", root.Descendants(Ram + "IssueDateTime").Single().Value);
         Assert.Equal("277.80", root.Descendants(Ram + "DuePayableAmount").Single().Value);
         Assert.Equal(2, root.Descendants(Ram + "IncludedSupplyChainTradeLineItem").Count());
+        Assert.Empty(new ZugferdApp.Core.Validation.CiiXmlValidator().Validate(Encoding.UTF8.GetString(cii)).Issues);
     }
 
     [Fact]

@@ -157,9 +157,9 @@ public sealed class CiiXmlValidator
                 : CiiValidationSeverity.Error;
 
             issues.Add(new CiiValidationIssue(
-                Rule: "CII-XSD",
+                RuleId: "CII-XSD",
                 Severity: severity,
-                Location: BuildLineReference(args.Exception),
+                Field: BuildLineReference(args.Exception),
                 Message: args.Message));
         };
 

@@ -12,8 +12,8 @@ public sealed record CiiValidationIssue(
     CiiValidationSeverity Severity,
     string Field,
     string Message,
-    string? ExpectedValue,
-    string? ActualValue)
+    string? ExpectedValue = null,
+    string? ActualValue = null)
 {
     public static CiiValidationIssue Error(string ruleId, string field, string message, string? expectedValue = null, string? actualValue = null) =>
         new(ruleId, CiiValidationSeverity.Error, field, message, expectedValue, actualValue);
