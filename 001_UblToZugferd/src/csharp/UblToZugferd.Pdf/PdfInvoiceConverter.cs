@@ -20,12 +20,12 @@ public static class PdfInvoiceConverter
     /// </summary>
     public static ZugferdDescriptor Read(
         byte[] input,
-        InvoiceFormat sourceFormat = InvoiceFormat.Unknown)
+        InvoiceFormat sourceFormat = InvoiceFormat.Auto)
     {
-        var format = sourceFormat == InvoiceFormat.Unknown
+        var format = sourceFormat == InvoiceFormat.Auto
             ? FormatDetector.Detect(input)
             : sourceFormat;
-        return format == InvoiceFormat.Pdf
+        return format == InvoiceFormat.ZugferdPdf
             ? PdfInvoiceReader.Read(input)
             : InvoiceReader.Read(input, format);
     }
@@ -44,7 +44,7 @@ public static class PdfInvoiceConverter
         {
             InvoiceFormat.Ubl => InvoiceWriter.WriteUbl(descriptor, options.Version),
             InvoiceFormat.Cii => InvoiceWriter.WriteCii(descriptor, options.Profile, options.Version),
-            InvoiceFormat.Pdf => PdfInvoiceWriter.WritePdf(descriptor, options),
+            InvoiceFormat.ZugferdPdf => PdfInvoiceWriter.WritePdf(descriptor, options),
             _ => throw new NotSupportedException($"'{target}' is not a valid output format."),
         };
     }
@@ -56,7 +56,7 @@ public static class PdfInvoiceConverter
     public static byte[] Convert(
         byte[] input,
         InvoiceFormat target,
-        InvoiceFormat sourceFormat = InvoiceFormat.Unknown,
+        InvoiceFormat sourceFormat = InvoiceFormat.Auto,
         ConversionOptions? options = null)
     {
         var descriptor = Read(input, sourceFormat);
@@ -68,7 +68,7 @@ public static class PdfInvoiceConverter
         string inputPath,
         string outputPath,
         InvoiceFormat target,
-        InvoiceFormat sourceFormat = InvoiceFormat.Unknown,
+        InvoiceFormat sourceFormat = InvoiceFormat.Auto,
         ConversionOptions? options = null)
     {
         var output = Convert(File.ReadAllBytes(inputPath), target, sourceFormat, options);
@@ -85,7 +85,7 @@ public static class PdfInvoiceConverter
     {
         InvoiceFormat.Ubl => ".ubl.xml",
         InvoiceFormat.Cii => ".cii.xml",
-        InvoiceFormat.Pdf => ".pdf",
+        InvoiceFormat.ZugferdPdf => ".pdf",
         _ => ".out",
     };
 }
