@@ -1,6 +1,5 @@
 using Microsoft.Data.Sqlite;
 using ZugferdApp.Core.Domain;
-using ZugferdApp.Core.Ports;
 
 namespace ZugferdApp.Data;
 

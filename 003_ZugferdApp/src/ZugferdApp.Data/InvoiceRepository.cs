@@ -474,7 +474,7 @@ public sealed class InvoiceRepository
                     InvoiceDate = SqlValues.Date(reader, "InvoiceDate"),
                     ServiceDateFrom = SqlValues.Date(reader, "ServiceDateFrom"),
                     ServiceDateTo = SqlValues.NullableDate(reader, "ServiceDateTo"),
-                    DueDateRule = SqlValues.Enum(reader, "DueDateRule", DueDateRule.NetDays),
+                    DueDateRule = SqlValues.Enum(reader, "DueDateRule", DueDateRule.Days14),
                     DueDate = SqlValues.Date(reader, "DueDate"),
                     EarlyPaymentDiscountPercent = SqlValues.Decimal(reader, "EarlyPaymentDiscountPercent"),
                     EarlyPaymentDiscountDays = SqlValues.Int(reader, "EarlyPaymentDiscountDays"),
@@ -553,7 +553,7 @@ public sealed class InvoiceRepository
                 CustomUnitName = SqlValues.String(reader, "CustomUnitName"),
                 UnitPrice = SqlValues.Decimal(reader, "UnitPrice"),
                 DiscountPercent = SqlValues.Decimal(reader, "DiscountPercent"),
-                VatTreatment = SqlValues.Enum(reader, "VatTreatment", Core.Vat.VatTreatment.Taxable),
+                VatTreatment = SqlValues.Enum(reader, "VatTreatment", Core.Vat.VatTreatment.StandardRate),
                 VatPercent = SqlValues.Decimal(reader, "VatPercent"),
                 ExemptionReason = SqlValues.String(reader, "ExemptionReason"),
             });

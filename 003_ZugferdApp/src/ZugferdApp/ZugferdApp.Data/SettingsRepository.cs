@@ -47,11 +47,11 @@ ON CONFLICT (Key) DO UPDATE SET Value = excluded.Value;
         => Set(key, value.ToString());
 
     public DueDateRule LastDueDateRuleOrDefault()
-        => Enum.TryParse<DueDateRule>(Get(LastDueDateRule), out var rule) ? rule : DueDateRule.PaymentTerms30Days;
+        => Enum.TryParse<DueDateRule>(Get(LastDueDateRule), out var rule) ? rule : DueDateRule.Days30;
 
     public void RememberDueDateRule(DueDateRule rule)
     {
-        if (rule != DueDateRule.Manual)
+        if (rule != DueDateRule.Custom)
             Set(LastDueDateRule, rule.ToString());
     }
 
