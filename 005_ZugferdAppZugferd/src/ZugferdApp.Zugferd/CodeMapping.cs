@@ -59,11 +59,11 @@ internal static class CodeMapping
     /// </summary>
     public static s2industries.ZUGFeRD.TaxCategoryCodes Category(VatCategoryCode category) => category switch
     {
-        VatCategoryCode.StandardRated => s2industries.ZUGFeRD.TaxCategoryCodes.S,
-        VatCategoryCode.ZeroRated => s2industries.ZUGFeRD.TaxCategoryCodes.Z,
-        VatCategoryCode.ExemptFromVat => s2industries.ZUGFeRD.TaxCategoryCodes.E,
-        VatCategoryCode.ReverseCharge => s2industries.ZUGFeRD.TaxCategoryCodes.AE,
-        VatCategoryCode.IntraCommunitySupply => s2industries.ZUGFeRD.TaxCategoryCodes.K,
+        VatCategoryCode.S => s2industries.ZUGFeRD.TaxCategoryCodes.S,
+        VatCategoryCode.Z => s2industries.ZUGFeRD.TaxCategoryCodes.Z,
+        VatCategoryCode.E => s2industries.ZUGFeRD.TaxCategoryCodes.E,
+        VatCategoryCode.AE => s2industries.ZUGFeRD.TaxCategoryCodes.AE,
+        VatCategoryCode.K => s2industries.ZUGFeRD.TaxCategoryCodes.K,
         _ => throw new InvoiceMappingException($"No tax category code is mapped for '{category}'."),
     };
 

@@ -24,7 +24,7 @@ public static class EmbeddedXmlExtractor
             throw new ArgumentException("An XML output path is required.", nameof(xmlPath));
         }
         PdfInvoiceConverter.ConvertFile(
-            pdfPath, xmlPath, InvoiceFormat.FacturX, InvoiceFormat.Ubl, null);
+            pdfPath, xmlPath, InvoiceFormat.Ubl, InvoiceFormat.ZugferdPdf, null);
         if (!File.Exists(xmlPath) || new FileInfo(xmlPath).Length == 0)
         {
             throw new IOException($"The XML output file was not created correctly: {xmlPath}");
