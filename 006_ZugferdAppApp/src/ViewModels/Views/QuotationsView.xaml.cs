@@ -68,4 +68,14 @@ public partial class QuotationsView : UserControl
         grid?.CommitEdit(DataGridEditingUnit.Cell, exitEditingMode: true);
         grid?.CommitEdit(DataGridEditingUnit.Row, exitEditingMode: true);
     }
+
+    /// <summary>The nearest ancestor of the given type in the visual tree.</summary>
+    private static T? FindParent<T>(DependencyObject child) where T : DependencyObject
+    {
+        for (var parent = System.Windows.Media.VisualTreeHelper.GetParent(child); parent is not null; parent = System.Windows.Media.VisualTreeHelper.GetParent(parent))
+        {
+            if (parent is T match) return match;
+        }
+        return null;
+    }
 }

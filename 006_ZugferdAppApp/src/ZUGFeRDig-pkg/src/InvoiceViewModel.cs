@@ -386,6 +386,61 @@ public sealed class InvoiceViewModel : ObservableObject
         DeleteCommand.RaiseCanExecuteChanged();
     }
 
+    /// <summary>Opens a saved draft in the editor; a finalised invoice is not opened for editing.</summary>
+    public void Load(Invoice invoice)
+    {
+        System.ArgumentNullException.ThrowIfNull(invoice);
+        if (invoice.Status == InvoiceStatus.Final)
+        {
+            ReportError?.Invoke(_services.Localization.Text("A finalised invoice cannot be edited."));
+            return;
+        }
+
+        Reset();
+        _invoice = invoice;
+        _hasPeriod = invoice.ServiceDateTo.HasValue;
+        ShowLoaded();
+        Status = _services.Localization.Text("Draft reopened.");
+    }
+
+    /// <summary>Starts a new draft dated today with the buyer, references, notes and lines of an existing invoice.</summary>
+    public void LoadCopy(Invoice source)
+    {
+        System.ArgumentNullException.ThrowIfNull(source);
+        Reset();
+        _invoice.CustomerId = source.CustomerId;
+        _invoice.Buyer = CloneParty(source.Buyer);
+        _invoice.Currency = source.Currency;
+        _invoice.Language = source.Language;
+        _invoice.DueDateRule = source.DueDateRule;
+        _invoice.EarlyPaymentDiscountPercent = source.EarlyPaymentDiscountPercent;
+        _invoice.EarlyPaymentDiscountDays = source.EarlyPaymentDiscountDays;
+        _invoice.CustomerReference = source.CustomerReference;
+        _invoice.PurchaseOrderNumber = source.PurchaseOrderNumber;
+        _invoice.ContractNumber = source.ContractNumber;
+        _invoice.BuyerReference = source.BuyerReference;
+        _invoice.InternalReference = source.InternalReference;
+        _invoice.Notes = source.Notes;
+        _invoice.Lines = source.Lines.Select(CloneLine).ToList();
+        ApplyDueDateRule();
+        ShowLoaded();
+    }
+
+    /// <summary>Shows the customer and lines of the invoice now in the editor.</summary>
+    private void ShowLoaded()
+    {
+        _customer = _invoice.CustomerId is { } id ? _services.Customers.Find(id) : null;
+        foreach (var line in _invoice.Lines)
+        {
+            Lines.Add(new InvoiceLineViewModel(line, VatOptions, Recalculate, ProductChoices, _services.Vat, OnProductSelected));
+        }
+
+        ReloadCustomers(null);
+        RaiseHeader();
+        Recalculate();
+        DeleteCommand.RaiseCanExecuteChanged();
+    }
+
     private static PartySnapshot CloneParty(PartySnapshot source) => new()
     {
         Name = source.Name,
@@ -614,7 +669,7 @@ public sealed class InvoiceViewModel : ObservableObject
         try
         {
             // A finalised invoice already reduced stock once. Restore it before its rows are removed.
-            if (_invoice.Status == InvoiceStatus.Finalised)
+            if (_invoice.Status == InvoiceStatus.Final)
             {
                 foreach (var group in _invoice.Lines.Where(l => l.ProductId is > 0).GroupBy(l => l.ProductId!.Value))
                 {
@@ -906,9 +961,9 @@ public sealed class InvoiceViewModel : ObservableObject
                          VatRules.For(InvoiceCalculator.EffectiveTreatment(line, _invoice.SmallBusinessRule)).LegalNoteKey,
                          _invoice.Language,
                          VatRules.For(InvoiceCalculator.EffectiveTreatment(line, _invoice.SmallBusinessRule)).Treatment ==
-                         ZugferdApp.Core.Vat.VatTreatment.SalesTaxIdTaxpayerTurnover
+                         ZugferdApp.Core.Vat.VatTreatment.Exempt
                              ? _invoice.Lines.FirstOrDefault(l => InvoiceCalculator.EffectiveTreatment(l, _invoice.SmallBusinessRule) ==
-                                 ZugferdApp.Core.Vat.VatTreatment.SalesTaxIdTaxpayerTurnover)?.ExemptionReason
+                                 ZugferdApp.Core.Vat.VatTreatment.Exempt)?.ExemptionReason
                              : null))
                      .Where(note => !string.IsNullOrWhiteSpace(note))
                      .Distinct())

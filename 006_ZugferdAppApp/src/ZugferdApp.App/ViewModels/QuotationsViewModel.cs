@@ -22,7 +22,7 @@ public sealed class QuotationsViewModel : ObservableObject
         NewCommand = new RelayCommand(NewQuotation);
         SaveCommand = new RelayCommand(Save);
         PreviewCommand = new RelayCommand(Preview);
-        FinalizeCommand = new RelayCommand(FinalizeQuotation, () => _quotation.Status != QuotationStatus.Invoiced);
+        FinalizeCommand = new RelayCommand(FinalizeQuotation, () => _quotation.Status != QuotationStatus.Converted);
         CreateInvoiceCommand = new RelayCommand(CreateOrOpenInvoice, () => _quotation.Id > 0);
         DeleteCommand = new RelayCommand(Delete, () => _quotation.Id > 0);
         AddLineCommand = new RelayCommand(AddLine);
@@ -61,7 +61,7 @@ public sealed class QuotationsViewModel : ObservableObject
     }
 
     public string DisplayNumber => string.IsNullOrWhiteSpace(_quotation.QuotationNumber) ? _services.Localization.Text("New quotation") : _quotation.QuotationNumber;
-    public string CreateInvoiceActionText => _quotation.Status == QuotationStatus.Invoiced ? _services.Localization.Text("Open invoice") : _services.Localization.Text("Create invoice");
+    public string CreateInvoiceActionText => _quotation.Status == QuotationStatus.Converted ? _services.Localization.Text("Open invoice") : _services.Localization.Text("Create invoice");
     public DateTime QuotationDate { get => _quotation.QuotationDate.ToDateTime(TimeOnly.MinValue); set { _quotation.QuotationDate = DateOnly.FromDateTime(value); Raise(nameof(QuotationDate)); } }
     public DateTime ValidUntil { get => _quotation.ValidUntil.ToDateTime(TimeOnly.MinValue); set { _quotation.ValidUntil = DateOnly.FromDateTime(value); Raise(nameof(ValidUntil)); } }
     public string Currency { get => _quotation.Currency; set { _quotation.Currency = value ?? "EUR"; Raise(nameof(Currency)); } }
@@ -142,7 +142,7 @@ public sealed class QuotationsViewModel : ObservableObject
         try
         {
             File.WriteAllBytes(path, pdf);
-            _quotation.Status = QuotationStatus.Finalized;
+            _quotation.Status = QuotationStatus.Final;
             _services.Quotations.Save(_quotation);
             Reload();
             RaiseCommands();
@@ -204,7 +204,7 @@ public sealed class QuotationsViewModel : ObservableObject
     private void CreateOrOpenInvoice()
     {
         if (_quotation.Id == 0) return;
-        if (_quotation.Status == QuotationStatus.Invoiced)
+        if (_quotation.Status == QuotationStatus.Converted)
         {
             if (_quotation.CreatedInvoiceId is not { } invoiceId) return;
             var existing = _services.Invoices.Find(invoiceId);
@@ -241,7 +241,7 @@ public sealed class QuotationsViewModel : ObservableObject
             GrandTotalAmount = _quotation.GrandTotalAmount
         };
         _services.Invoices.SaveDraft(invoice);
-        _quotation.Status = QuotationStatus.Invoiced;
+        _quotation.Status = QuotationStatus.Converted;
         _quotation.CreatedInvoiceId = invoice.Id;
         _services.Quotations.Save(_quotation);
         Reload();

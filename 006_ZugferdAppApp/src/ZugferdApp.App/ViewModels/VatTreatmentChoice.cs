@@ -22,9 +22,9 @@ public sealed record VatTreatmentOption(VatTreatment Treatment, decimal Percent,
         ArgumentNullException.ThrowIfNull(company);
         var options = new List<VatTreatmentOption>
         {
-            Describe(VatTreatment.Standard, company.StandardVatRate)
+            Describe(VatTreatment.StandardRate, company.StandardVatRate)
         };
-        options.AddRange(company.ReducedVatRates.OrderByDescending(rate => rate).Select(rate => Describe(VatTreatment.Reduced, rate)));
+        options.AddRange(company.ReducedVatRates.OrderByDescending(rate => rate).Select(rate => Describe(VatTreatment.ReducedRate, rate)));
         options.AddRange(VatRules.SelectableOnLine.Where(t => VatRules.For(t).ZeroRated).Select(t => Describe(t, 0m)));
         return options;
     }
@@ -40,11 +40,11 @@ public sealed record VatTreatmentOption(VatTreatment Treatment, decimal Percent,
 
         var (label, hint) = treatment switch
         {
-            VatTreatment.Standard => (
+            VatTreatment.StandardRate => (
                 "Standard rate",
                 "The normal rate for most goods and services."),
 
-            VatTreatment.Reduced => (
+            VatTreatment.ReducedRate => (
                 "Reduced rate",
                 "Food, books, public transport and similar."),
 
@@ -60,7 +60,7 @@ public sealed record VatTreatmentOption(VatTreatment Treatment, decimal Percent,
                 "Exempt",
                 "You must state the reason for the exemption."),
 
-            VatTreatment.SmallBusinessKleinunternehmer => (
+            VatTreatment.SmallBusiness => (
                 "Small business, § 19 UStG",
                 "Applied to every line because of your company setting."),
 

@@ -12,13 +12,13 @@ public sealed record DueDateOption(DueDateRule Rule)
 {
     public string Label => Rule switch
     {
-        DueDateRule.OnReceipt => Translate("Payable on receipt", "Zahlbar bei Erhalt der Rechnung"),
+        DueDateRule.Immediate => Translate("Payable on receipt", "Zahlbar bei Erhalt der Rechnung"),
         DueDateRule.Days7 => Translate("7 days", "7 Tage"),
         DueDateRule.Days10 => Translate("10 days", "10 Tage"),
         DueDateRule.Days14 => Translate("14 days", "14 Tage"),
         DueDateRule.Days30 => Translate("30 days", "30 Tage"),
         DueDateRule.Days45 => Translate("45 days", "45 Tage"),
-        DueDateRule.CustomDate => Translate("Custom date", "Individuelles Datum"),
+        DueDateRule.Custom => Translate("Custom date", "Individuelles Datum"),
         _ => Rule.ToString()
     };
 
@@ -27,13 +27,13 @@ public sealed record DueDateOption(DueDateRule Rule)
 
     public static IReadOnlyList<DueDateOption> All =>
     [
-        new(DueDateRule.OnReceipt),
+        new(DueDateRule.Immediate),
         new(DueDateRule.Days7),
         new(DueDateRule.Days10),
         new(DueDateRule.Days14),
         new(DueDateRule.Days30),
         new(DueDateRule.Days45),
-        new(DueDateRule.CustomDate)
+        new(DueDateRule.Custom)
     ];
 
     public override string ToString() => Label;
