@@ -70,6 +70,7 @@ public sealed class EngineTests
         Assert.Equal((237.20m, 237.20m, 40.60m, 277.80m, 277.80m),
             (back.LineTotalAmount, back.TaxBasisAmount, back.TaxTotalAmount, back.GrandTotalAmount, back.DuePayableAmount));
         Assert.Equal(ubl, InvoiceConverter.Write(back, InvoiceFormat.Ubl));
+        Assert.Equal(cii, InvoiceConverter.Write(InvoiceConverter.Read(cii), InvoiceFormat.Cii));
     }
 
     [Fact]
