@@ -13,7 +13,7 @@ namespace QuestPDF
 
 namespace QuestPDF.Infrastructure
 {
-    public enum LicenseType { Community, Professional, Enterprise }
+    public enum LicenseType { Professional }
 
     public enum Unit { Point, Millimetre }
 

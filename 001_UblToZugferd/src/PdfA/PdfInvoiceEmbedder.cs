@@ -15,7 +15,7 @@ namespace UblToZugferd.PdfA;
 public static class PdfInvoiceEmbedder
 {
     /// <summary>The attachment name for a profile: xrechnung.xml for XRechnung, else factur-x.xml.</summary>
-    public static string AttachmentName(Profile profile) => profile == Profile.XRechnung ? "xrechnung.xml" : "factur-x.xml";
+    private static string AttachmentName(Profile profile) => profile == Profile.XRechnung ? "xrechnung.xml" : "factur-x.xml";
 
     public static byte[] EmbedDescriptor(byte[] pdf, InvoiceDescriptor descriptor, EmbedOptions options)
     {
