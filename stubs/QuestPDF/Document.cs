@@ -30,12 +30,13 @@ public sealed class Document
         using var measure = XGraphics.FromPdfPage(scratch.AddPage());
 
         // Paginate first, so that every page knows the page count when it is drawn.
-        var pages = new List<(PageDescriptor Page, LayoutContext Context, List<(Slice Slice, double Y)> Slices)>();
+        var pages = new List<(PageDescriptor Page, LayoutContext Context, double Width, double Footer, List<(Slice Slice, double Y)> Slices)>();
         foreach (var page in _pages)
         {
             var context = new LayoutContext(measure, page.Style);
             var width = page.PageSize.Width - 2 * page.MarginPoints;
-            var bottom = page.PageSize.Height - page.MarginPoints - FooterHeight(page, context, width);
+            var footer = page.FooterSlot.Measure(context, width, double.PositiveInfinity).Height;
+            var bottom = page.PageSize.Height - page.MarginPoints - footer;
             var current = new List<(Slice, double)>();
             double y = page.MarginPoints;
             foreach (var slice in page.ContentSlot.Slices(context, width))
@@ -43,19 +44,19 @@ public sealed class Document
                 var top = current.Count == 0 ? y : y + slice.GapBefore;
                 if (current.Count > 0 && top + slice.Height > bottom)
                 {
-                    pages.Add((page, context, current));
+                    pages.Add((page, context, width, footer, current));
                     (current, top) = ([], page.MarginPoints);
                 }
                 current.Add((slice, top));
                 y = top + slice.Height;
             }
-            pages.Add((page, context, current));
+            pages.Add((page, context, width, footer, current));
         }
 
         using var document = new PdfDocument();
         for (var n = 0; n < pages.Count; n++)
         {
-            var (page, context, slices) = pages[n];
+            var (page, context, width, footer, slices) = pages[n];
             var pdfPage = document.AddPage();
             pdfPage.Width = XUnit.FromPoint(page.PageSize.Width);
             pdfPage.Height = XUnit.FromPoint(page.PageSize.Height);
@@ -67,17 +68,12 @@ public sealed class Document
             {
                 slice.Draw(context, page.MarginPoints, y);
             }
-            var width = page.PageSize.Width - 2 * page.MarginPoints;
-            var footer = FooterHeight(page, context, width);
             page.FooterSlot.Draw(context, page.MarginPoints, page.PageSize.Height - page.MarginPoints - footer, width, footer);
         }
         using var stream = new MemoryStream();
         document.Save(stream);
         return stream.ToArray();
     }
-
-    private static double FooterHeight(PageDescriptor page, LayoutContext context, double width)
-        => page.FooterSlot.Measure(context, width, double.PositiveInfinity).Height;
 }
 
 internal sealed class DocumentContainer(List<PageDescriptor> pages) : IDocumentContainer
