@@ -218,26 +218,30 @@ public sealed class AppTests
     [Fact]
     public void Customers_are_created_validated_searched_and_kept_while_invoiced()
     {
+        _services.Customers.Delete(Customer.Id);
         var vm = new CustomersViewModel(_services) { Confirm = _ => true };
         vm.NewCommand.Execute(null);
-        Assert.Equal("K-0002", vm.Selected!.CustomerNumber);
+        Assert.Equal("K-00001", vm.Selected!.CustomerNumber);
         vm.Selected.CompanyName = "Neukunde GmbH";
 
         vm.SaveCommand.Execute(null);
         Assert.StartsWith("Not saved", vm.Status);
-        Assert.Single(_services.Customers.All());
+        Assert.Empty(_services.Customers.All());
 
         vm.Selected.PostalCode = "20095";
         vm.Selected.City = "Hamburg";
         vm.SaveCommand.Execute(null);
         Assert.Equal("Saved.", vm.Status);
-        Assert.Equal(2, _services.Customers.All().Count);
+        Assert.Equal("K-00001", Assert.Single(_services.Customers.All()).CustomerNumber);
+        vm.NewCommand.Execute(null);
+        Assert.Equal("K-00002", vm.Selected!.CustomerNumber);
 
         vm.SearchTerm = "neu";
         Assert.Equal("Neukunde GmbH", Assert.Single(vm.Customers).CompanyName);
         vm.DeleteCommand.Execute(null);
         Assert.Equal("Deleted.", vm.Status);
 
+        _services.Customers.Add(Samples.Customer());
         var invoice = Samples.Invoice(number: null);
         invoice.CustomerId = Customer.Id;
         _services.Invoices.SaveDraft(invoice);
