@@ -5,6 +5,9 @@ using UblToZugferd.Engine.Formats;
 using UblToZugferd.Pdf;
 using UblToZugferd.PdfA;
 using UglyToad.PdfPig;
+using ZXing;
+using ZXing.Common;
+using ZXing.QrCode;
 
 namespace ZUGFeRDig.Tests;
 
@@ -20,6 +23,17 @@ public sealed class PdfTests
     {
         using var document = PdfDocument.Open(pdf);
         return document.GetPages().Sum(page => page.GetImages().Count());
+    }
+
+    /// <summary>Reads the payment QR code as a banking app does: its bytes as UTF-8, which the EPC header's "1" declares.</summary>
+    private static string QrText(byte[] pdf)
+    {
+        using var document = PdfDocument.Open(pdf);
+        var image = document.GetPages().SelectMany(page => page.GetImages()).Single();
+        Assert.True(image.TryGetBytesAsMemory(out var rgb));
+        var source = new RGBLuminanceSource(rgb.ToArray(), image.WidthInSamples, image.HeightInSamples, RGBLuminanceSource.BitmapFormat.RGB24);
+        var hints = new Dictionary<DecodeHintType, object> { [DecodeHintType.CHARACTER_SET] = "UTF-8" };
+        return new QRCodeReader().decode(new BinaryBitmap(new HybridBinarizer(source)), hints).Text;
     }
 
     [Fact]
@@ -86,6 +100,7 @@ public sealed class PdfTests
     public void The_theme_sets_labels_and_culture_and_the_qr_code_needs_euros_and_an_iban()
     {
         var descriptor = InvoiceConverter.Read(TestFiles.Bytes("invoice.ubl.xml"));
+        descriptor.Seller.Name = "Müller & Söhne GmbH";
         var theme = new InvoiceTheme { Culture = "de-DE", Labels = { ["invoice"] = "Rechnung", ["amount_due"] = "Zahlbetrag" } };
 
         var german = QuestPdfInvoiceRenderer.Render(descriptor, theme);
@@ -96,6 +111,7 @@ public sealed class PdfTests
         Assert.Contains("277,80 EUR", text);
         Assert.Contains("02.11.2026", text);
         Assert.Equal(1, ImageCount(german));
+        Assert.Equal(["BCD", "002", "1", "SCT", "BYLADEM1001", "Müller & Söhne GmbH", "DE02120300000000202051", "EUR277.80"], QrText(german).Split('\n')[..8]);
 
         descriptor.Type = InvoiceType.CreditNote;
         descriptor.Currency = CurrencyCodes.CHF;

@@ -27,7 +27,7 @@ internal static class EpcQrCodeBuilder
             string.Empty
         });
         using var generator = new QRCodeGenerator();
-        using var data = generator.CreateQrCode(payload, QRCodeGenerator.ECCLevel.M);
+        using var data = generator.CreateQrCode(payload, QRCodeGenerator.ECCLevel.M, forceUtf8: true);
         var png = new PngByteQRCode(data);
         return png.GetGraphic(12);
     }
