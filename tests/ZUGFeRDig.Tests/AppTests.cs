@@ -65,10 +65,13 @@ public sealed class AppTests
         Assert.Equal((174m, 33.06m, 207.06m), (vm.LineTotalAmount, vm.TaxTotalAmount, vm.GrandTotalAmount));
         Assert.Equal(144m, vm.Lines[1].NetAmount);
         Assert.True(vm.CanFinalise);
+        vm.Lines[1].LineType = "Hour";
 
         vm.SaveDraftCommand.Execute(null);
         Assert.Equal("Draft saved.", vm.Status);
-        Assert.Equal(2, _services.Invoices.Find(vm.Invoice.Id)!.Lines.Count);
+        var reopened = NewInvoice();
+        reopened.Load(_services.Invoices.Find(vm.Invoice.Id)!);
+        Assert.Equal(["Item", "Hour"], reopened.Lines.Select(line => line.LineType));
 
         vm.PreviewCommand.Execute(null);
         Assert.Equal("RE-000001", Assert.Single(_previews).Name);
@@ -186,6 +189,7 @@ public sealed class AppTests
         vm.Customer = vm.Customers.Single(c => c.CompanyName == "Kunde AG");
         vm.Lines[0].SelectedProduct = vm.Products.Single(p => p.ProductCode == "SRV");
         vm.Lines[0].Quantity = 3m;
+        vm.Lines[0].LineType = "Service";
 
         vm.SaveCommand.Execute(null);
         Assert.Equal("AN-000001", vm.DisplayNumber);
@@ -195,7 +199,7 @@ public sealed class AppTests
 
         vm.CreateInvoiceCommand.Execute(null);
         var draft = _services.Invoices.Find(created!.Id)!;
-        Assert.Equal((InvoiceStatus.Draft, "Kunde AG", 285.60m), (draft.Status, draft.Buyer.Name, draft.GrandTotalAmount));
+        Assert.Equal((InvoiceStatus.Draft, "Kunde AG", 285.60m, "Service"), (draft.Status, draft.Buyer.Name, draft.GrandTotalAmount, draft.Lines[0].LineType));
         Assert.Equal(QuotationStatus.Converted, _services.Quotations.All().Single().Status);
         Assert.Equal("Open invoice", vm.CreateInvoiceActionText);
         created = null;

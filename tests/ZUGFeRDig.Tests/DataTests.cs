@@ -34,7 +34,7 @@ public sealed class DataTests
     [Fact]
     public void Migrating_a_new_file_builds_the_schema_and_migrating_again_changes_nothing()
     {
-        Assert.Equal(15, Scalar("PRAGMA user_version;"));
+        Assert.Equal(16, Scalar("PRAGMA user_version;"));
         Assert.Equal(1, Scalar("SELECT COUNT(*) FROM Company;"));
         Assert.Equal(1, Scalar("SELECT COUNT(*) FROM pragma_table_info('Products') WHERE name = 'LeadTimeDays';"));
         Assert.Equal(1, Scalar("PRAGMA foreign_keys;"));
@@ -42,7 +42,7 @@ public sealed class DataTests
         _database.Migrate();
         new Database(_database.File).Migrate();
 
-        Assert.Equal(15, Scalar("PRAGMA user_version;"));
+        Assert.Equal(16, Scalar("PRAGMA user_version;"));
         Assert.Equal(1, Scalar("SELECT COUNT(*) FROM Company;"));
     }
 

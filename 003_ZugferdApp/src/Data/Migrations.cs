@@ -305,5 +305,9 @@ static class Migrations
         ALTER TABLE Invoices
         ADD COLUMN EarlyPaymentDiscountDays INTEGER NOT NULL DEFAULT 0;
         """,
+        """
+        ALTER TABLE InvoiceLines ADD COLUMN LineType TEXT NOT NULL DEFAULT 'Item';
+        ALTER TABLE QuotationLines ADD COLUMN LineType TEXT NOT NULL DEFAULT 'Item';
+        """,
     ];
 }

@@ -380,11 +380,11 @@ public sealed class InvoiceRepository
             command.CommandText = """
                 INSERT INTO InvoiceLines (
                     InvoiceId, Position, ProductId, ProductCode, Name, Description,
-                    Quantity, UnitCode, CustomUnitName, UnitPrice, DiscountPercent, VatTreatment, VatPercent,
+                    Quantity, UnitCode, CustomUnitName, LineType, UnitPrice, DiscountPercent, VatTreatment, VatPercent,
                     ExemptionReason)
                 VALUES (
                     $invoiceId, $position, $productId, $productCode, $name, $description,
-                    $quantity, $unitCode, $customUnitName, $unitPrice, $discountPercent, $vatTreatment, $vatPercent,
+                    $quantity, $unitCode, $customUnitName, $lineType, $unitPrice, $discountPercent, $vatTreatment, $vatPercent,
                     $exemptionReason);
                 SELECT last_insert_rowid();
                 """;
@@ -397,6 +397,7 @@ public sealed class InvoiceRepository
             SqlValues.Add(command, "$quantity", SqlValues.ToReal(line.Quantity));
             SqlValues.Add(command, "$unitCode", line.UnitCode);
             SqlValues.Add(command, "$customUnitName", line.CustomUnitName);
+            SqlValues.Add(command, "$lineType", line.LineType);
             SqlValues.Add(command, "$unitPrice", SqlValues.ToReal(line.UnitPrice));
             SqlValues.Add(command, "$discountPercent", SqlValues.ToReal(line.DiscountPercent));
             SqlValues.Add(command, "$vatTreatment", line.VatTreatment.ToString());
@@ -551,6 +552,7 @@ public sealed class InvoiceRepository
                 Quantity = SqlValues.Decimal(reader, "Quantity"),
                 UnitCode = SqlValues.Text(reader, "UnitCode"),
                 CustomUnitName = SqlValues.String(reader, "CustomUnitName"),
+                LineType = SqlValues.Text(reader, "LineType"),
                 UnitPrice = SqlValues.Decimal(reader, "UnitPrice"),
                 DiscountPercent = SqlValues.Decimal(reader, "DiscountPercent"),
                 VatTreatment = SqlValues.Enum(reader, "VatTreatment", Core.Vat.VatTreatment.StandardRate),

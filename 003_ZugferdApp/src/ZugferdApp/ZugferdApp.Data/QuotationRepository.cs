@@ -74,9 +74,9 @@ WHERE Id=$id;
             insert.CommandText = """
 INSERT INTO QuotationLines
 (QuotationId, Position, ProductId, ProductCode, Name, Description, Quantity,
- UnitCode, CustomUnitName, UnitPrice, DiscountPercent, VatTreatment, VatPercent, ExemptionReason)
+ UnitCode, CustomUnitName, LineType, UnitPrice, DiscountPercent, VatTreatment, VatPercent, ExemptionReason)
 VALUES ($quotation,$position,$product,$code,$name,$description,$quantity,
-        $unit,$customUnit,$price,$discount,$vat,$vatPercent,$reason);
+        $unit,$customUnit,$lineType,$price,$discount,$vat,$vatPercent,$reason);
 """;
             insert.Parameters.AddWithValue("$quotation", quotation.Id);
             insert.Parameters.AddWithValue("$position", line.Position);
@@ -87,6 +87,7 @@ VALUES ($quotation,$position,$product,$code,$name,$description,$quantity,
             insert.Parameters.AddWithValue("$quantity", (double)line.Quantity);
             insert.Parameters.AddWithValue("$unit", line.UnitCode);
             insert.Parameters.AddWithValue("$customUnit", line.CustomUnitName ?? (object)DBNull.Value);
+            insert.Parameters.AddWithValue("$lineType", line.LineType);
             insert.Parameters.AddWithValue("$price", (double)line.UnitPrice);
             insert.Parameters.AddWithValue("$discount", (double)line.DiscountPercent);
             insert.Parameters.AddWithValue("$vat", line.VatTreatment.ToString());
@@ -221,6 +222,7 @@ VALUES ($quotation,$position,$product,$code,$name,$description,$quantity,
                 Quantity = Convert.ToDecimal(r.GetDouble(r.GetOrdinal("Quantity"))),
                 UnitCode = r.GetString(r.GetOrdinal("UnitCode")),
                 CustomUnitName = r.IsDBNull(r.GetOrdinal("CustomUnitName")) ? null : r.GetString(r.GetOrdinal("CustomUnitName")),
+                LineType = r.GetString(r.GetOrdinal("LineType")),
                 UnitPrice = Convert.ToDecimal(r.GetDouble(r.GetOrdinal("UnitPrice"))),
                 DiscountPercent = Convert.ToDecimal(r.GetDouble(r.GetOrdinal("DiscountPercent"))),
                 VatTreatment = Enum.TryParse<VatTreatment>(r.GetString(r.GetOrdinal("VatTreatment")), out var vat) ? vat : VatTreatment.StandardRate,

@@ -14,6 +14,7 @@ public sealed class InvoiceLine
     public decimal Quantity { get; set; }
     public string UnitCode { get; set; } = "C62";
     public string? CustomUnitName { get; set; }
+    public string LineType { get; set; } = "Item";
     public decimal UnitPrice { get; set; }
     public decimal DiscountPercent { get; set; }
     public VatTreatment VatTreatment { get; set; } = VatTreatment.StandardRate;

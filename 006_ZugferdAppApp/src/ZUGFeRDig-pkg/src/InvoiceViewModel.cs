@@ -465,6 +465,7 @@ public sealed class InvoiceViewModel : ObservableObject
         Quantity = source.Quantity,
         UnitCode = source.UnitCode,
         CustomUnitName = source.CustomUnitName,
+        LineType = source.LineType,
         UnitPrice = source.UnitPrice,
         DiscountPercent = source.DiscountPercent,
         VatTreatment = source.VatTreatment,

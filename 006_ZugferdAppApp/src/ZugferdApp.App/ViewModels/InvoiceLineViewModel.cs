@@ -18,7 +18,6 @@ public sealed class InvoiceLineViewModel : ObservableObject
     private decimal _grossLineAmount;
     private decimal _discountAmount;
     private decimal _netAmount;
-    private string _lineType = string.Empty;
     public InvoiceLineViewModel(InvoiceLine model, IReadOnlyList<VatTreatmentOption> vatOptions,
         Action changed, IEnumerable<Product> products, VatService vatService, Action? productChanged = null)
     {
@@ -58,8 +57,8 @@ public sealed class InvoiceLineViewModel : ObservableObject
     public IReadOnlyList<string> TypeOptions { get; private set; }
     public string LineType
     {
-        get => LocalizedChoices.LocalizeType(_lineType);
-        set => Edit(() => _lineType = LocalizedChoices.CanonicalizeType(value));
+        get => LocalizedChoices.LocalizeType(Model.LineType);
+        set => Edit(() => Model.LineType = LocalizedChoices.CanonicalizeType(value));
     }
     public decimal DiscountPercent { get => Model.DiscountPercent; set => Edit(() => Model.DiscountPercent = value); }
     public string? ExemptionReason { get => Model.ExemptionReason; set => Edit(() => Model.ExemptionReason = value); }
@@ -101,7 +100,7 @@ public sealed class InvoiceLineViewModel : ObservableObject
         Model.ProductId = product.Id; Model.ProductCode = product.ProductCode; Model.Name = product.Name;
         Model.Description = product.Description;
         Model.UnitCode = product.UnitCode; Model.CustomUnitName = product.CustomUnitName; Model.UnitPrice = product.DefaultUnitPrice;
-        _lineType = LocalizedChoices.CanonicalizeType(string.IsNullOrWhiteSpace(product.ProductType) ? "Item" : product.ProductType);
+        Model.LineType = LocalizedChoices.CanonicalizeType(string.IsNullOrWhiteSpace(product.ProductType) ? "Item" : product.ProductType);
         RaiseAll();
         _changed();
         _productChanged?.Invoke();

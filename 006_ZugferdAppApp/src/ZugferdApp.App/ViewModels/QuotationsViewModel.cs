@@ -270,6 +270,7 @@ public sealed class QuotationsViewModel : ObservableObject
         Quantity = x.Quantity,
         UnitCode = x.UnitCode,
         CustomUnitName = x.CustomUnitName,
+        LineType = x.LineType,
         UnitPrice = x.UnitPrice,
         DiscountPercent = x.DiscountPercent,
         VatTreatment = x.VatTreatment,
