@@ -67,9 +67,9 @@ static class Migrations
         CREATE INDEX IX_Products_Name ON Products (Name);
         CREATE INDEX IX_Products_ProductCode ON Products (ProductCode);
 
-        -- Drafts and final invoices share one table, separated by Status. The roadmap lists
-        -- DraftInvoices separately, but a draft becomes a final invoice in place: copying it
-        -- between two identical tables would only add a way for the two to disagree.
+        -- Drafts and final invoices share one table, separated by Status: a draft becomes a
+        -- final invoice in place, and copying it between two identical tables would only add
+        -- a way for the two to disagree.
         CREATE TABLE Invoices (
             Id                  INTEGER PRIMARY KEY AUTOINCREMENT,
             Status              TEXT NOT NULL DEFAULT 'Draft',

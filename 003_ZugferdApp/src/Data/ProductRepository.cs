@@ -120,7 +120,7 @@ public sealed class ProductRepository
         SqlValues.Add(command, "$customUnitName", product.CustomUnitName);
         SqlValues.Add(command, "$productType", product.ProductType);
         SqlValues.Add(command, "$defaultUnitPrice", SqlValues.ToReal(product.DefaultUnitPrice));
-        SqlValues.Add(command, "$trackInventory", product.TrackInventory == true ? 1 : 0);
+        SqlValues.Add(command, "$trackInventory", product.TrackInventory ? 1 : 0);
         SqlValues.Add(command, "$onHand", SqlValues.ToReal(product.OnHand));
         SqlValues.Add(command, "$leadTimeDays", Math.Max(1, product.LeadTimeDays));
     }

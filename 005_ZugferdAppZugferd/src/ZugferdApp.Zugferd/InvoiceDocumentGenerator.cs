@@ -66,7 +66,7 @@ public static class InvoiceDocumentGenerator
             invoice.Seller.Email.Trim(), ElectronicAddressSchemeIdentifiers.EM);
         descriptor.SetBuyerElectronicAddress(
             invoice.Buyer.Email.Trim(), ElectronicAddressSchemeIdentifiers.EM);
-        return InvoiceWriter.WriteUbl(descriptor, ZUGFeRDVersion.Version23);
+        return InvoiceWriter.WriteUbl(descriptor, TargetVersion);
     }
 
     /// <summary>

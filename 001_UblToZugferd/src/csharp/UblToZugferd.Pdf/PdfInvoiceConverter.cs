@@ -1,6 +1,6 @@
 using UblToZugferd.Engine.Formats;
 using UblToZugferd.Pdf.Io;
-using ZugferdDescriptor = s2industries.ZUGFeRD.InvoiceDescriptor;
+using s2industries.ZUGFeRD;
 using UblToZugferd.Engine.Io;
 using UblToZugferd.PdfA;
 
@@ -18,7 +18,7 @@ public static class PdfInvoiceConverter
     /// Reads an invoice of any supported format, including the embedded
     /// attachment of a PDF/A-3 or plain PDF container.
     /// </summary>
-    public static ZugferdDescriptor Read(
+    public static InvoiceDescriptor Read(
         byte[] input,
         InvoiceFormat sourceFormat = InvoiceFormat.Auto)
     {
@@ -34,7 +34,7 @@ public static class PdfInvoiceConverter
     /// Writes a descriptor to the given target format (UBL, CII or PDF/A-3).
     /// </summary>
     public static byte[] Write(
-        ZugferdDescriptor descriptor,
+        InvoiceDescriptor descriptor,
         InvoiceFormat target,
         ConversionOptions? options = null)
     {

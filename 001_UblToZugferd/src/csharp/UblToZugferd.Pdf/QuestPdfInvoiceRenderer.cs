@@ -1,11 +1,11 @@
 using QuestPDF.Fluent;
 using QuestPDF.Infrastructure;
-using ZugferdDescriptor = s2industries.ZUGFeRD.InvoiceDescriptor;
+using s2industries.ZUGFeRD;
 
 namespace UblToZugferd.Pdf;
 
 /// <summary>
-/// Renders a <see cref="ZugferdDescriptor"/> into a PDF using QuestPDF. The
+/// Renders a <see cref="InvoiceDescriptor"/> into a PDF using QuestPDF. The
 /// resulting bytes are a plain PDF — they still need to be handed to a
 /// PDF/A-3 emitter (or the <see cref="PdfInvoiceWriter"/> pipeline) before
 /// embedding the ZUGFeRD XML.
@@ -18,7 +18,7 @@ public static class QuestPdfInvoiceRenderer
     }
 
     public static byte[] Render(
-        ZugferdDescriptor descriptor,
+        InvoiceDescriptor descriptor,
         InvoiceTheme? theme = null,
         IInvoiceTemplate? template = null)
     {

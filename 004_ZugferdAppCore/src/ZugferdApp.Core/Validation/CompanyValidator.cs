@@ -38,7 +38,7 @@ public static class CompanyValidator
             Error(messages, nameof(company.StandardVatRate), "The standard VAT rate must be between 0 and 100 percent.");
         }
 
-        if (company.ReducedVatRates.Any(zero => zero is <= 0m or > 100m))
+        if (company.ReducedVatRates.Any(rate => rate is <= 0m or > 100m))
         {
             Error(messages, nameof(company.ReducedVatRates), "Every reduced VAT rate must be between 0 and 100 percent.");
         }

@@ -251,7 +251,7 @@ public sealed class LocalizationService
     public LocalizationService(SettingsRepository settings)
     {
         _settings = settings;
-        _language = Normalize(settings.Get("ui.language"));
+        _language = Normalize(settings.Get(SettingsRepository.UiLanguage));
         Active = this;
     }
 
@@ -285,7 +285,7 @@ public sealed class LocalizationService
         }
 
         _language = normalized;
-        _settings.Set("ui.language", _language);
+        _settings.Set(SettingsRepository.UiLanguage, _language);
         Apply();
         LanguageChanged?.Invoke(this, EventArgs.Empty);
     }

@@ -9,6 +9,7 @@ using ZugferdApp.Core.Domain;
 using ZugferdApp.Core.Numbering;
 using ZugferdApp.Core.Validation;
 using ZugferdApp.Core.Vat;
+using ZugferdApp.Data;
 using ZugferdApp.Zugferd;
 
 namespace ZugferdApp.App.ViewModels;
@@ -18,7 +19,7 @@ public sealed class InvoiceViewModel : ObservableObject
     private const int FreeMonthlyInvoiceLimit = 10;
 
     private readonly AppServices _services;
-    private System.Collections.Generic.IReadOnlyList<DueDateOption> _dueDateOptions = DueDateOption.All;
+    private IReadOnlyList<DueDateOption> _dueDateOptions = DueDateOption.All;
     private Company _company;
     private Invoice _invoice;
     private InvoiceTotals _totals;
@@ -46,19 +47,19 @@ public sealed class InvoiceViewModel : ObservableObject
         Reset();
     }
 
-    public System.Collections.Generic.IReadOnlyList<VatTreatmentOption> VatOptions { get; private set; }
+    public IReadOnlyList<VatTreatmentOption> VatOptions { get; private set; }
 
-    public System.Collections.Generic.IReadOnlyList<DueDateOption> DueDateOptions => _dueDateOptions;
+    public IReadOnlyList<DueDateOption> DueDateOptions => _dueDateOptions;
 
     public ObservableCollection<InvoiceLineViewModel> Lines { get; } = new();
     public ObservableCollection<ValidationMessage> Issues { get; } = new();
     public ObservableCollection<VatBreakdownRow> VatBreakdown { get; } = new();
-    public System.Collections.Generic.IReadOnlyList<string> Currencies { get; } = new[]
+    public IReadOnlyList<string> Currencies { get; } = new[]
     {
         "EUR", "CHF", "GBP", "USD", "PLN", "SEK", "DKK", "CZK"
     };
 
-    public System.Collections.Generic.IReadOnlyList<LanguageOption> Languages { get; } = LanguageOption.All;
+    public IReadOnlyList<LanguageOption> Languages { get; } = LanguageOption.All;
 
     public ObservableCollection<Customer> CustomerChoices { get; } = new();
     public ObservableCollection<Product> ProductChoices { get; } = new();
@@ -84,20 +85,20 @@ public sealed class InvoiceViewModel : ObservableObject
         IsXRechnungEnabled = _services.Settings.GetBoolean("invoice.enableXRechnung", false);
     }
 
-    public System.Func<string, bool> Confirm { get; set; }
-    public System.Action<string> ReportError { get; set; }
-    public System.Func<string, string> AskWhereToSave { get; set; }
-    public System.Func<string, string> AskWhereToSaveXRechnung { get; set; }
-    public System.Action<byte[], string, string> ShowPreview { get; set; }
+    public Func<string, bool> Confirm { get; set; }
+    public Action<string> ReportError { get; set; }
+    public Func<string, string> AskWhereToSave { get; set; }
+    public Func<string, string> AskWhereToSaveXRechnung { get; set; }
+    public Action<byte[], string, string> ShowPreview { get; set; }
 
     public Invoice Invoice => _invoice;
 
-    public System.DateTime InvoiceDate
+    public DateTime InvoiceDate
     {
-        get => _invoice.InvoiceDate.ToDateTime(System.TimeOnly.MinValue);
+        get => _invoice.InvoiceDate.ToDateTime(TimeOnly.MinValue);
         set
         {
-            _invoice.InvoiceDate = System.DateOnly.FromDateTime(value);
+            _invoice.InvoiceDate = DateOnly.FromDateTime(value);
             ApplyDueDateRule();
             Raise(nameof(InvoiceDate));
             UpdateDeliveryDateFromProducts();
@@ -105,23 +106,23 @@ public sealed class InvoiceViewModel : ObservableObject
         }
     }
 
-    public System.DateTime ServiceDateFrom
+    public DateTime ServiceDateFrom
     {
-        get => _invoice.ServiceDateFrom.ToDateTime(System.TimeOnly.MinValue);
+        get => _invoice.ServiceDateFrom.ToDateTime(TimeOnly.MinValue);
         set
         {
-            _invoice.ServiceDateFrom = System.DateOnly.FromDateTime(value);
+            _invoice.ServiceDateFrom = DateOnly.FromDateTime(value);
             Raise(nameof(ServiceDateFrom));
             Recalculate();
         }
     }
 
-    public System.DateTime? ServiceDateTo
+    public DateTime? ServiceDateTo
     {
-        get => _invoice.ServiceDateTo?.ToDateTime(System.TimeOnly.MinValue);
+        get => _invoice.ServiceDateTo?.ToDateTime(TimeOnly.MinValue);
         set
         {
-            _invoice.ServiceDateTo = value.HasValue ? System.DateOnly.FromDateTime(value.Value) : null;
+            _invoice.ServiceDateTo = value.HasValue ? DateOnly.FromDateTime(value.Value) : null;
             Raise(nameof(ServiceDateTo));
             Recalculate();
         }
@@ -145,7 +146,7 @@ public sealed class InvoiceViewModel : ObservableObject
 
     public DueDateOption SelectedDueDateRule
     {
-        get => System.Linq.Enumerable.FirstOrDefault(DueDateOptions, o => o.Rule == _invoice.DueDateRule);
+        get => DueDateOptions.FirstOrDefault(o => o.Rule == _invoice.DueDateRule);
         set
         {
             if (value is null)
@@ -160,12 +161,12 @@ public sealed class InvoiceViewModel : ObservableObject
         }
     }
 
-    public System.DateTime DueDate
+    public DateTime DueDate
     {
-        get => _invoice.DueDate.ToDateTime(System.TimeOnly.MinValue);
+        get => _invoice.DueDate.ToDateTime(TimeOnly.MinValue);
         set
         {
-            var date = System.DateOnly.FromDateTime(value);
+            var date = DateOnly.FromDateTime(value);
             if (_invoice.DueDate == date)
             {
                 return;
@@ -197,7 +198,7 @@ public sealed class InvoiceViewModel : ObservableObject
 
     public LanguageOption SelectedLanguage
     {
-        get => System.Linq.Enumerable.FirstOrDefault(Languages, l => l.Code == _invoice.Language);
+        get => Languages.FirstOrDefault(l => l.Code == _invoice.Language);
         set
         {
             if (value is null)
@@ -292,7 +293,7 @@ public sealed class InvoiceViewModel : ObservableObject
                 return _services.Localization.Text("No customer selected.");
             }
 
-            return string.Join(System.Environment.NewLine, new[]
+            return string.Join(Environment.NewLine, new[]
             {
                 _invoice.Buyer.Name,
                 _invoice.Buyer.Street,
@@ -317,7 +318,7 @@ public sealed class InvoiceViewModel : ObservableObject
         }
     }
 
-    public decimal DiscountTotalAmount => _totals.Lines.Sum(line => System.Math.Abs(line.DiscountAmount));
+    public decimal DiscountTotalAmount => _totals.Lines.Sum(line => Math.Abs(line.DiscountAmount));
     public bool HasDiscount => DiscountTotalAmount != 0m;
     public decimal LineTotalAmount => _totals.LineTotalAmount;
     public decimal TaxTotalAmount => _totals.TaxTotalAmount;
@@ -333,7 +334,7 @@ public sealed class InvoiceViewModel : ObservableObject
         private set => Set(ref _status, value);
     }
 
-    private void OnLanguageChanged(object sender, System.EventArgs e)
+    private void OnLanguageChanged(object sender, EventArgs e)
     {
         // Rebuild everything that holds already-translated text, not just the next
         // lines you open.
@@ -357,7 +358,7 @@ public sealed class InvoiceViewModel : ObservableObject
         _company = _services.Company.Get();
         VatOptions = _services.Vat.GetOptions(_company);
         Raise(nameof(VatOptions));
-        var today = System.DateOnly.FromDateTime(System.DateTime.Today);
+        var today = DateOnly.FromDateTime(DateTime.Today);
         _invoice = new Invoice
         {
             InvoiceDate = today,
@@ -365,7 +366,7 @@ public sealed class InvoiceViewModel : ObservableObject
             // Start from what the user used last time rather than a value buried in code.
             Currency = _services.Settings.LastCurrencyOrDefault(),
             DueDateRule = _services.Settings.LastDueDateRuleOrDefault(),
-            Language = _services.Settings.Get("invoice.language") ?? "de",
+            Language = _services.Settings.Get(SettingsRepository.InvoiceLanguage) ?? "de",
             Seller = PartySnapshot.Of(_company),
             SmallBusinessRule = _company.SmallBusinessRule,
             BankName = _company.BankName,
@@ -389,7 +390,7 @@ public sealed class InvoiceViewModel : ObservableObject
     /// <summary>Opens a saved draft in the editor; a finalised invoice is not opened for editing.</summary>
     public void Load(Invoice invoice)
     {
-        System.ArgumentNullException.ThrowIfNull(invoice);
+        ArgumentNullException.ThrowIfNull(invoice);
         if (invoice.Status == InvoiceStatus.Final)
         {
             ReportError?.Invoke(_services.Localization.Text("A finalised invoice cannot be edited."));
@@ -406,7 +407,7 @@ public sealed class InvoiceViewModel : ObservableObject
     /// <summary>Starts a new draft dated today with the buyer, references, notes and lines of an existing invoice.</summary>
     public void LoadCopy(Invoice source)
     {
-        System.ArgumentNullException.ThrowIfNull(source);
+        ArgumentNullException.ThrowIfNull(source);
         Reset();
         _invoice.CustomerId = source.CustomerId;
         _invoice.Buyer = CloneParty(source.Buyer);
@@ -595,7 +596,7 @@ public sealed class InvoiceViewModel : ObservableObject
                 return;
             }
 
-            var existing = System.Linq.Enumerable.FirstOrDefault(CustomerChoices, c => c.Id == _customer.Id);
+            var existing = CustomerChoices.FirstOrDefault(c => c.Id == _customer.Id);
             if (existing is null)
             {
                 CustomerChoices.Insert(0, _customer);
@@ -647,7 +648,7 @@ public sealed class InvoiceViewModel : ObservableObject
         {
             SaveDraftInternal(showStatus: false);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             ReportError?.Invoke(_services.Localization.Text("The draft could not be saved.\n\n" + _services.Localization.ErrorDetails(ex)));
         }
@@ -687,7 +688,7 @@ public sealed class InvoiceViewModel : ObservableObject
             Reset();
             Status = _services.Localization.Text("Invoice deleted.");
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             ReportError?.Invoke(_services.Localization.Text("The invoice could not be deleted.\n\n" + _services.Localization.ErrorDetails(ex)));
         }
@@ -699,7 +700,7 @@ public sealed class InvoiceViewModel : ObservableObject
         {
             SaveDraftInternal(showStatus: false);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             ReportError?.Invoke(_services.Localization.Text("The draft could not be saved.\n\n" + _services.Localization.ErrorDetails(ex)));
             return;
@@ -716,7 +717,7 @@ public sealed class InvoiceViewModel : ObservableObject
                     ? "This is exactly what will be archived and sent."
                     : "Draft preview — this invoice cannot be finalised until the problems are fixed."));
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             ReportError?.Invoke(_services.Localization.Text("The preview could not be generated.\n\n" + _services.Localization.ErrorDetails(ex)));
         }
@@ -792,7 +793,7 @@ public sealed class InvoiceViewModel : ObservableObject
                     return;
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 _invoice.InvoiceNumber = null;
                 ReportError?.Invoke(_services.Localization.Text("The electronic invoice could not be validated.\n\n" + ex.Message +
@@ -809,12 +810,12 @@ public sealed class InvoiceViewModel : ObservableObject
 
         // The archive should exist before the number is consumed. A failed PDF
         // generation must leave the draft open and must not advance the sequence.
-        ZugferdApp.Zugferd.InvoiceDocuments documents;
+        InvoiceDocuments documents;
         try
         {
             documents = GenerateDocuments(validatedXml);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             _invoice.InvoiceNumber = null;
             ReportError?.Invoke(_services.Localization.Text("The invoice could not be generated.\n\n" + _services.Localization.ErrorDetails(ex)));
@@ -877,7 +878,7 @@ public sealed class InvoiceViewModel : ObservableObject
         byte[] validatedXml;
         try
         {
-            validatedXml = ZugferdApp.Zugferd.InvoiceDocumentGenerator.GenerateXRechnungXml(_invoice);
+            validatedXml = InvoiceDocumentGenerator.GenerateXRechnungXml(_invoice);
             var xml = System.Text.Encoding.UTF8.GetString(validatedXml);
             var result = XRechnungValidator.ValidateGeneratedXml(xml);
             if (!result.IsValid)
@@ -891,7 +892,7 @@ public sealed class InvoiceViewModel : ObservableObject
                 return;
             }
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             _invoice.InvoiceNumber = null;
             ReportError?.Invoke(_services.Localization.Text("The XRechnung could not be generated.\n\n" + _services.Localization.ErrorDetails(ex) + "\n\nNo invoice has been finalised. Correct the underlying issue and click XRechnung again."));
@@ -904,13 +905,13 @@ public sealed class InvoiceViewModel : ObservableObject
             return;
         }
 
-        ZugferdApp.Zugferd.InvoiceDocuments documents;
+        InvoiceDocuments documents;
         try
         {
             var pdf = GenerateDocuments(null, false).Pdf;
-            documents = new ZugferdApp.Zugferd.InvoiceDocuments(pdf, validatedXml);
+            documents = new InvoiceDocuments(pdf, validatedXml);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             _invoice.InvoiceNumber = null;
             ReportError?.Invoke(_services.Localization.Text("The invoice could not be generated.\n\n" + _services.Localization.ErrorDetails(ex)));
@@ -920,7 +921,7 @@ public sealed class InvoiceViewModel : ObservableObject
         CompleteFinalisation(documents, number, saveXRechnung: true);
     }
 
-    private void CompleteFinalisation(ZugferdApp.Zugferd.InvoiceDocuments documents, string number, bool saveXRechnung)
+    private void CompleteFinalisation(InvoiceDocuments documents, string number, bool saveXRechnung)
     {
         _services.Invoices.Finalise(_invoice, documents.Pdf, documents.Xml, _totals.GrandTotalAmount);
 
@@ -950,26 +951,26 @@ public sealed class InvoiceViewModel : ObservableObject
         }
     }
 
-    private ZugferdApp.Zugferd.InvoiceDocuments GenerateDocuments(byte[] validatedXml = null, bool includeEmbeddedZugferdXml = true)
+    private InvoiceDocuments GenerateDocuments(byte[] validatedXml = null, bool includeEmbeddedZugferdXml = true)
     {
         var theme = InvoiceThemeFactory.For(_company, _invoice);
-        theme.ShowProductDescriptions = _services.Settings.GetBoolean("invoice.printProductDescription", true);
+        theme.ShowProductDescriptions = _services.Settings.GetBoolean(SettingsRepository.PrintProductDescriptionOnInvoice, true);
         var descriptor = InvoiceDescriptorMapper.ToDescriptor(_invoice);
 
         descriptor.Notes.Clear();
-        foreach (var code in _invoice.Lines
+        foreach (var note in _invoice.Lines
                      .Select(line => LegalNotes.Text(
                          VatRules.For(InvoiceCalculator.EffectiveTreatment(line, _invoice.SmallBusinessRule)).LegalNoteKey,
                          _invoice.Language,
                          VatRules.For(InvoiceCalculator.EffectiveTreatment(line, _invoice.SmallBusinessRule)).Treatment ==
-                         ZugferdApp.Core.Vat.VatTreatment.Exempt
+                         VatTreatment.Exempt
                              ? _invoice.Lines.FirstOrDefault(l => InvoiceCalculator.EffectiveTreatment(l, _invoice.SmallBusinessRule) ==
-                                 ZugferdApp.Core.Vat.VatTreatment.Exempt)?.ExemptionReason
+                                 VatTreatment.Exempt)?.ExemptionReason
                              : null))
                      .Where(note => !string.IsNullOrWhiteSpace(note))
                      .Distinct())
         {
-            descriptor.Notes.Add(new s2industries.ZUGFeRD.Note(code));
+            descriptor.Notes.Add(new s2industries.ZUGFeRD.Note(note));
         }
 
         if (!string.IsNullOrWhiteSpace(_invoice.Notes))
@@ -988,14 +989,14 @@ public sealed class InvoiceViewModel : ObservableObject
             });
         }
 
-        var discountTotal = _totals.Lines.Sum(line => System.Math.Abs(line.DiscountAmount));
+        var discountTotal = _totals.Lines.Sum(line => Math.Abs(line.DiscountAmount));
         descriptor.AllowanceTotalAmount = discountTotal;
 
         if (_invoice.EarlyPaymentDiscountPercent > 0m && _invoice.EarlyPaymentDiscountDays > 0 && _totals.DuePayableAmount > 0m)
         {
-            var discountAmount = System.Math.Round(_totals.DuePayableAmount * _invoice.EarlyPaymentDiscountPercent / 100m, 2, System.MidpointRounding.AwayFromZero);
+            var discountAmount = Math.Round(_totals.DuePayableAmount * _invoice.EarlyPaymentDiscountPercent / 100m, 2, MidpointRounding.AwayFromZero);
             theme.EarlyPaymentDiscountPercent = _invoice.EarlyPaymentDiscountPercent;
-            theme.EarlyPaymentDiscountDeadline = _invoice.InvoiceDate.AddDays(_invoice.EarlyPaymentDiscountDays).ToDateTime(System.TimeOnly.MinValue);
+            theme.EarlyPaymentDiscountDeadline = _invoice.InvoiceDate.AddDays(_invoice.EarlyPaymentDiscountDays).ToDateTime(TimeOnly.MinValue);
             theme.EarlyPaymentDiscountAmount = discountAmount;
             theme.EarlyPaymentDiscountPayable = _totals.DuePayableAmount - discountAmount;
         }
@@ -1003,12 +1004,12 @@ public sealed class InvoiceViewModel : ObservableObject
         var pdf = UblToZugferd.Pdf.QuestPdfInvoiceRenderer.Render(descriptor, theme);
         if (!includeEmbeddedZugferdXml || _customer?.ElectronicInvoice != true)
         {
-            return new ZugferdApp.Zugferd.InvoiceDocuments(pdf, System.Array.Empty<byte>());
+            return new InvoiceDocuments(pdf, Array.Empty<byte>());
         }
 
-        var xml = validatedXml ?? ZugferdApp.Zugferd.InvoiceDocumentGenerator.GenerateXml(_invoice);
+        var xml = validatedXml ?? InvoiceDocumentGenerator.GenerateXml(_invoice);
         var zugferdPdf = PdfInvoiceEmbedder.EmbedXml(pdf, xml, EmbedOptions.Default);
-        return new ZugferdApp.Zugferd.InvoiceDocuments(zugferdPdf, xml);
+        return new InvoiceDocuments(zugferdPdf, xml);
     }
 
     private void SaveCopy(byte[] pdf, string number)
@@ -1024,7 +1025,7 @@ public sealed class InvoiceViewModel : ObservableObject
             File.WriteAllBytes(path, pdf);
             Status = _services.Localization.Text("Finalised as " + number + " and saved.");
         }
-        catch (System.Exception ex) when (ex is System.IO.IOException or System.UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             ReportError?.Invoke(_services.Localization.Text("The invoice was finalised, but the copy could not be written.\n\n" + _services.Localization.ErrorDetails(ex)));
         }
@@ -1043,7 +1044,7 @@ public sealed class InvoiceViewModel : ObservableObject
             File.WriteAllBytes(path, xml);
             Status = _services.Localization.Text("Finalised as " + number + " and XRechnung XML saved.");
         }
-        catch (System.Exception ex) when (ex is System.IO.IOException or System.UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             ReportError?.Invoke(_services.Localization.Text("The invoice was finalised, but the XRechnung XML copy could not be written.\n\n" + _services.Localization.ErrorDetails(ex)));
         }
@@ -1053,7 +1054,7 @@ public sealed class InvoiceViewModel : ObservableObject
     {
         _services.Settings.RememberCurrency(_invoice.Currency);
         _services.Settings.RememberDueDateRule(_invoice.DueDateRule);
-        _services.Settings.Set("invoice.language", _invoice.Language);
+        _services.Settings.Set(SettingsRepository.InvoiceLanguage, _invoice.Language);
     }
 
     private void RaiseHeader()

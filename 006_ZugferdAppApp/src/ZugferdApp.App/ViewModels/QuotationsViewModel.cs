@@ -3,6 +3,7 @@ using ZugferdApp.App.Mvvm;
 using ZugferdApp.App.Services;
 using ZugferdApp.Core.Calculation;
 using ZugferdApp.Core.Domain;
+using ZugferdApp.Data;
 using ZugferdApp.Zugferd;
 
 namespace ZugferdApp.App.ViewModels;
@@ -191,7 +192,7 @@ public sealed class QuotationsViewModel : ObservableObject
         descriptor.Notes.Clear();
         if (!string.IsNullOrWhiteSpace(_quotation.Notes)) descriptor.Notes.Add(new s2industries.ZUGFeRD.Note(_quotation.Notes.Trim(), null, null));
         var theme = InvoiceThemeFactory.For(company, preview);
-        theme.ShowProductDescriptions = _services.Settings.GetBoolean("quotation.printProductDescription", true);
+        theme.ShowProductDescriptions = _services.Settings.GetBoolean(SettingsRepository.PrintProductDescriptionOnQuotation, true);
         theme.Labels["invoice"] = language == "de" ? "Angebot" : "Quotation";
         theme.Labels["invoice_no"] = language == "de" ? "Angebotsnr." : "Quotation no.";
         theme.Labels["date"] = language == "de" ? "Angebotsdatum" : "Quotation date";
@@ -226,7 +227,7 @@ public sealed class QuotationsViewModel : ObservableObject
             DueDateRule = DueDateRule.Days14,
             DueDate = invoiceDate.AddDays(14),
             Currency = _quotation.Currency,
-            Language = _services.Settings.Get("invoice.language") ?? "de",
+            Language = _services.Settings.Get(SettingsRepository.InvoiceLanguage) ?? "de",
             CustomerId = _quotation.CustomerId,
             Seller = _quotation.Seller,
             Buyer = _quotation.Buyer,

@@ -4,6 +4,7 @@ using System.Text;
 using ZugferdApp.App.Mvvm;
 using ZugferdApp.App.Services;
 using ZugferdApp.Core.Domain;
+using ZugferdApp.Data;
 
 namespace ZugferdApp.App.ViewModels;
 
@@ -24,8 +25,8 @@ public sealed class SettingsViewModel : ObservableObject
         ImportCustomersCommand = new RelayCommand(ImportCustomers);
         ImportProductsCommand = new RelayCommand(ImportProducts);
         _selectedLanguage = _services.Localization.IsGerman ? "Deutsch" : "English";
-        _printProductDescriptionOnInvoice = _services.Settings.GetBoolean("invoice.printProductDescription", true);
-        _printProductDescriptionOnQuotation = _services.Settings.GetBoolean("quotation.printProductDescription", true);
+        _printProductDescriptionOnInvoice = _services.Settings.GetBoolean(SettingsRepository.PrintProductDescriptionOnInvoice, true);
+        _printProductDescriptionOnQuotation = _services.Settings.GetBoolean(SettingsRepository.PrintProductDescriptionOnQuotation, true);
         _enableXRechnung = _services.Settings.GetBoolean("invoice.enableXRechnung", false);
         _enableCollection = _services.Settings.GetBoolean("collection.enabled", false);
         _services.Localization.LanguageChanged += (_, _) => RefreshLicenseInformation();
@@ -47,7 +48,7 @@ public sealed class SettingsViewModel : ObservableObject
         set
         {
             if (Set(ref _printProductDescriptionOnInvoice, value))
-                _services.Settings.SetBoolean("invoice.printProductDescription", value);
+                _services.Settings.SetBoolean(SettingsRepository.PrintProductDescriptionOnInvoice, value);
         }
     }
 
@@ -57,7 +58,7 @@ public sealed class SettingsViewModel : ObservableObject
         set
         {
             if (Set(ref _printProductDescriptionOnQuotation, value))
-                _services.Settings.SetBoolean("quotation.printProductDescription", value);
+                _services.Settings.SetBoolean(SettingsRepository.PrintProductDescriptionOnQuotation, value);
         }
     }
 

@@ -35,8 +35,8 @@ public sealed record VatTreatmentOption(VatTreatment Treatment, decimal Percent,
     /// </summary>
     public static VatTreatmentOption Describe(VatTreatment treatment, decimal percent)
     {
-        var rules = VatRules.For(treatment);
-        var effective = rules.EffectivePercent(percent);
+        var rule = VatRules.For(treatment);
+        var effective = rule.EffectivePercent(percent);
 
         var (label, hint) = treatment switch
         {
