@@ -200,7 +200,7 @@ public sealed class CompanySetupViewModel : ObservableObject
 
     private void PickLogo()
     {
-        var picked = BrowseForFile?.Invoke("Images (*.png;*.jpg;*.jpeg)|*.png;*.jpg;*.jpeg");
+        var picked = BrowseForFile?.Invoke(LogoStore.FileFilter);
         if (picked is null) return;   // the dialog was cancelled
 
         try
