@@ -1,4 +1,3 @@
-using Microsoft.Data.Sqlite;
 using ZugferdApp.Core.Domain;
 
 namespace ZugferdApp.Data;
