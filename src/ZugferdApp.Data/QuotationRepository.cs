@@ -200,8 +200,8 @@ VALUES ($quotation,$position,$product,$code,$name,$description,$quantity,
             Notes = r.IsDBNull(r.GetOrdinal("Notes")) ? null : r.GetString(r.GetOrdinal("Notes")),
             GrandTotalAmount = Convert.ToDecimal(r.GetDouble(r.GetOrdinal("GrandTotalAmount"))),
             CreatedInvoiceId = r.IsDBNull(r.GetOrdinal("CreatedInvoiceId")) ? null : r.GetInt64(r.GetOrdinal("CreatedInvoiceId")),
-            CreatedUtc = DateTime.Parse(r.GetString(r.GetOrdinal("CreatedUtc"))),
-            ModifiedUtc = DateTime.Parse(r.GetString(r.GetOrdinal("ModifiedUtc")))
+            CreatedUtc = r.Timestamp("CreatedUtc"),
+            ModifiedUtc = r.Timestamp("ModifiedUtc")
         };
 
     private static List<InvoiceLine> ReadLines(SqliteConnection connection, long quotationId)

@@ -197,6 +197,7 @@ public sealed class DataTests
         var found = repository.Find(first.Id)!;
         Assert.Equal((QuotationStatus.Final, "AN-000001", 2), (found.Status, found.QuotationNumber, found.Lines.Count));
         Assert.Equal(DateOnly.FromDateTime(DateTime.Today).AddDays(30), found.ValidUntil);
+        Assert.Equal((first.CreatedUtc, DateTimeKind.Utc), (found.CreatedUtc, found.CreatedUtc.Kind));
 
         repository.Delete(second.Id);
         Assert.Equal([first.Id], repository.All().Select(q => q.Id));
