@@ -213,10 +213,10 @@ public static class InvoiceDescriptorMapper
     private static void MapNotes(Invoice invoice, InvoiceDescriptor descriptor)
     {
         foreach (var note in invoice.Lines
-            .Select(line => VatRules.For(InvoiceCalculator.EffectiveTreatment(
-                line, invoice.SmallBusinessRule)))
-            .Select(rule => LegalNotes.Text(
-                rule.LegalNoteKey, invoice.Language, ExemptionReasonFor(invoice, rule)))
+            .Select(line => (line, rule: VatRules.For(InvoiceCalculator.EffectiveTreatment(
+                line, invoice.SmallBusinessRule))))
+            .Select(x => LegalNotes.Text(
+                x.rule.LegalNoteKey, invoice.Language, ExemptionReasonFor(x.line, x.rule)))
             .Where(text => !string.IsNullOrWhiteSpace(text))
             .Distinct())
         {
@@ -317,15 +317,13 @@ public static class InvoiceDescriptorMapper
     };
 
     /// <summary>The first non-blank exemption reason the user entered, when the rule needs one.</summary>
-    private static string? ExemptionReasonFor(Invoice invoice, VatRule rule)
+    private static string? ExemptionReasonFor(InvoiceLine line, VatRule rule)
     {
         if (!rule.RequiresExemptionReasonText)
         {
             return null;
         }
-        return invoice.Lines
-            .Select(l => l.ExemptionReason)
-            .FirstOrDefault(r => !string.IsNullOrWhiteSpace(r));
+        return line.ExemptionReason;
     }
 
     private static bool HasContactDetails(PartySnapshot party)

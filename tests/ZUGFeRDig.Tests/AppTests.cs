@@ -106,6 +106,15 @@ public sealed class AppTests
         Assert.Equal(("RE-000001", 207.06m), (embedded.InvoiceNo, embedded.DuePayableAmount));
         var xml = Encoding.UTF8.GetString(_services.Invoices.XmlDocument(vm.Invoice.Id)!);
         Assert.True(new CiiXmlValidator().Validate(xml).IsValid);
+
+        var exempt = FilledInvoice();
+        foreach (var (line, reason) in exempt.Lines.Zip(["§ 4 Nr. 21 UStG", "§ 4 Nr. 22 UStG"]))
+        {
+            line.SelectedVat = line.VatOptions.Single(o => o.Treatment == ZugferdApp.Core.Vat.VatTreatment.Exempt);
+            line.ExemptionReason = reason;
+        }
+        exempt.FinaliseCommand.Execute(null);
+        Assert.Contains("Steuerfrei: § 4 Nr. 22 UStG", PdfTests.PdfText(File.ReadAllBytes(PathFor("RE-000002.pdf"))));
     }
 
     [Fact]
@@ -190,9 +199,12 @@ public sealed class AppTests
         vm.Lines[0].SelectedProduct = vm.Products.Single(p => p.ProductCode == "SRV");
         vm.Lines[0].Quantity = 3m;
         vm.Lines[0].LineType = "Service";
+        vm.AddLineCommand.Execute(null);
+        vm.Lines[1].Quantity = 0m;
 
         vm.SaveCommand.Execute(null);
         Assert.Equal("AN-000001", vm.DisplayNumber);
+        Assert.Single(_services.Quotations.Find(_services.Quotations.All().Single().Id)!.Lines);
         vm.FinalizeCommand.Execute(null);
         Assert.Contains("Quotation", PdfTests.PdfText(File.ReadAllBytes(PathFor("AN-000001.pdf"))));
         Assert.Equal(QuotationStatus.Final, _services.Quotations.All().Single().Status);
@@ -298,6 +310,11 @@ public sealed class AppTests
         Assert.Equal(Path.Combine(AppPaths.AssetsFolder, "logo.png"), company.LogoPath);
         Assert.True(File.Exists(company.LogoPath));
         Assert.Equal("Saved.", vm.Status);
+
+        File.Delete(logo);
+        vm.PickLogoCommand.Execute(null);
+        Assert.Single(_errors);
+        Assert.True(File.Exists(company.LogoPath));
     }
 
     [Fact]
@@ -317,6 +334,7 @@ public sealed class AppTests
             NEW-1,Screw,0.10,C62,Item,500,true,3
             CAB-1,Cable,2.50,MTR,Item,0,false,1
             NEW-2,Bolt,-1,C62,Item,0,false,1
+            NEW-2,Bolt,0.20,C62,Item,0,false,1
             """);
         var vm = new SettingsViewModel(_services)
         {
@@ -332,7 +350,7 @@ public sealed class AppTests
 
         Assert.Contains("Imported: 1\nSkipped (duplicate customer number): 1\nErrors: 1", results[0].Message);
         Assert.Contains("Line 4: Country must contain a two-letter code.", results[0].Message);
-        Assert.Contains("Imported: 1\nSkipped (duplicate product code): 1\nErrors: 1", results[1].Message);
+        Assert.Contains("Imported: 2\nSkipped (duplicate product code): 1\nErrors: 1", results[1].Message);
         Assert.True(results.All(r => r.IsError));
         Assert.Equal("Alpha, Beta KG", _services.Customers.Search("K-0100").Single().CompanyName);
         Assert.Equal((500m, true, 3), (Product("NEW-1").OnHand, Product("NEW-1").TrackInventory, Product("NEW-1").LeadTimeDays));
@@ -411,6 +429,19 @@ public sealed class AppTests
         Assert.StartsWith("This invoice has no stored XML document.", _errors[0]);
         Assert.Equal("That invoice is no longer there.", _errors[1]);
         Assert.Empty(vm.Invoices);
+    }
+
+    [Fact]
+    public void The_german_ui_translates_whole_phrases_and_keeps_the_error_details()
+    {
+        _services.Settings.Set(SettingsRepository.UiLanguage, "de");
+        var german = new AppServices(_services.Database.File);
+
+        Assert.Equal("Rechnungsdatum ist erforderlich", german.Localization.Text("Invoice date is required"));
+        Assert.Contains("dauerhaft", german.Localization.Text("Are you sure you want to permanently delete invoice RE-000001? This action cannot be undone."));
+        var vm = new CompanySetupViewModel(german) { BrowseForFile = _ => PathFor("logo.gif"), ReportError = _errors.Add };
+        vm.PickLogoCommand.Execute(null);
+        Assert.StartsWith("Das Logo konnte nicht verwendet werden.\n\n", Assert.Single(_errors));
     }
 
     [Fact]

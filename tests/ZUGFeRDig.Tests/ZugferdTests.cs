@@ -47,6 +47,11 @@ public sealed class ZugferdTests
         Assert.Single(InvoiceConverter.Read(Encoding.UTF8.GetBytes(smallXml)).Notes, n => n.Content == smallNote);
         Assert.Contains("<ram:ExemptionReasonCode>VATEX-EU-AE</ram:ExemptionReasonCode>", reverseXml);
         Assert.True(new CiiXmlValidator().Validate(smallXml).IsValid);
+
+        var exempt = Samples.Invoice();
+        exempt.Lines.ForEach(line => (line.VatTreatment, line.ExemptionReason) = (VatTreatment.Exempt, "§ 4 Nr. " + line.Position + " UStG"));
+        var notes = InvoiceConverter.Read(InvoiceDocumentGenerator.GenerateXml(exempt)).Notes.Select(n => n.Content);
+        Assert.Equal(exempt.Lines.Select(line => LegalNotes.Text("exempt", "en", line.ExemptionReason)), notes);
     }
 
     [Fact]

@@ -26,12 +26,12 @@ public sealed class LogoStore
             return target;
         }
 
-        foreach (string stale in Allowed.Select(Target).Where(File.Exists))
+        File.Copy(sourcePath, target, overwrite: true);
+        foreach (string stale in Allowed.Select(Target).Where(path => path != target && File.Exists(path)))
         {
             File.Delete(stale);
         }
 
-        File.Copy(sourcePath, target, overwrite: true);
         return target;
     }
 

@@ -209,7 +209,7 @@ public sealed class CompanySetupViewModel : ObservableObject
         }
         catch (Exception ex) when (ex is IOException or NotSupportedException or UnauthorizedAccessException)
         {
-            ReportError?.Invoke(_services.Localization.Text("The logo could not be used.\n\n" + _services.Localization.ErrorDetails(ex)));
+            ReportError?.Invoke(_services.Localization.Text("The logo could not be used.") + "\n\n" + _services.Localization.ErrorDetails(ex));
             return;
         }
         AfterLogoChange();

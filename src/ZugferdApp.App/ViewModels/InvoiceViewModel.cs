@@ -670,7 +670,9 @@ public sealed class InvoiceViewModel : ObservableObject
 
         try
         {
-            // A finalised invoice already reduced stock once. Restore it before its rows are removed.
+            _services.Invoices.DeleteInvoice(_invoice.Id);
+
+            // A finalised invoice already reduced stock once. Restore it once its rows are removed.
             if (_invoice.Status == InvoiceStatus.Final)
             {
                 foreach (var group in _invoice.Lines.Where(l => l.ProductId is > 0).GroupBy(l => l.ProductId!.Value))
@@ -682,8 +684,6 @@ public sealed class InvoiceViewModel : ObservableObject
                     }
                 }
             }
-
-            _services.Invoices.DeleteInvoice(_invoice.Id);
 
             Reset();
             Status = _services.Localization.Text("Invoice deleted.");
@@ -964,8 +964,7 @@ public sealed class InvoiceViewModel : ObservableObject
                          _invoice.Language,
                          VatRules.For(InvoiceCalculator.EffectiveTreatment(line, _invoice.SmallBusinessRule)).Treatment ==
                          VatTreatment.Exempt
-                             ? _invoice.Lines.FirstOrDefault(l => InvoiceCalculator.EffectiveTreatment(l, _invoice.SmallBusinessRule) ==
-                                 VatTreatment.Exempt)?.ExemptionReason
+                             ? line.ExemptionReason
                              : null))
                      .Where(note => !string.IsNullOrWhiteSpace(note))
                      .Distinct())
@@ -1027,7 +1026,7 @@ public sealed class InvoiceViewModel : ObservableObject
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            ReportError?.Invoke(_services.Localization.Text("The invoice was finalised, but the copy could not be written.\n\n" + _services.Localization.ErrorDetails(ex)));
+            ReportError?.Invoke(_services.Localization.Text("The invoice was finalised, but the copy could not be written.") + "\n\n" + _services.Localization.ErrorDetails(ex));
         }
     }
 

@@ -113,6 +113,7 @@ public sealed class QuotationsViewModel : ObservableObject
         if (Customer is null) { ReportError?.Invoke(_services.Localization.Text("Select a customer.")); return; }
         var lines = Lines.Where(x => !string.IsNullOrWhiteSpace(x.Name) || x.Quantity != 0 || x.UnitPrice != 0).ToList();
         if (lines.Count == 0) { ReportError?.Invoke(_services.Localization.Text("Add at least one quotation line.")); return; }
+        foreach (var empty in Lines.Except(lines).ToList()) Lines.Remove(empty);
         _quotation.Lines = lines.Select(x => x.Model).ToList();
         for (var i = 0; i < _quotation.Lines.Count; i++) _quotation.Lines[i].Position = i + 1;
         Recalculate(); _services.Quotations.Save(_quotation); Reload(); Raise(nameof(DisplayNumber)); RaiseCommands();
@@ -128,7 +129,7 @@ public sealed class QuotationsViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            ReportError?.Invoke(_services.Localization.Text("The quotation preview could not be generated.\n\n" + _services.Localization.ErrorDetails(ex)));
+            ReportError?.Invoke(_services.Localization.Text("The quotation preview could not be generated.") + "\n\n" + _services.Localization.ErrorDetails(ex));
         }
     }
 
@@ -137,7 +138,7 @@ public sealed class QuotationsViewModel : ObservableObject
         if (!SaveForOutput()) return;
         byte[] pdf;
         try { pdf = GenerateQuotationPdf(); }
-        catch (Exception ex) { ReportError?.Invoke(_services.Localization.Text("The quotation could not be generated.\n\n" + _services.Localization.ErrorDetails(ex))); return; }
+        catch (Exception ex) { ReportError?.Invoke(_services.Localization.Text("The quotation could not be generated.") + "\n\n" + _services.Localization.ErrorDetails(ex)); return; }
         var path = AskWhereToSave?.Invoke(_quotation.QuotationNumber + ".pdf");
         if (path is null) return;
         try
@@ -150,7 +151,7 @@ public sealed class QuotationsViewModel : ObservableObject
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            ReportError?.Invoke(_services.Localization.Text("The quotation PDF could not be saved.\n\n" + _services.Localization.ErrorDetails(ex)));
+            ReportError?.Invoke(_services.Localization.Text("The quotation PDF could not be saved.") + "\n\n" + _services.Localization.ErrorDetails(ex));
         }
     }
 

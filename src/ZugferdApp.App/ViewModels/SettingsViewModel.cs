@@ -182,7 +182,7 @@ public sealed class SettingsViewModel : ObservableObject
                 var values = ParseCsvLine(line);
                 var code = Value("ProductCode", values);
                 if (string.IsNullOrWhiteSpace(code)) throw new InvalidDataException("ProductCode is empty.");
-                if (!existingCodes.Add(code))
+                if (existingCodes.Contains(code))
                 {
                     result.Skipped++;
                     continue;
@@ -225,6 +225,7 @@ public sealed class SettingsViewModel : ObservableObject
                 };
 
                 _services.Products.Add(product);
+                existingCodes.Add(code);
                 result.Imported++;
             }
             catch (Exception ex)
