@@ -316,7 +316,7 @@ public static class InvoiceDescriptorMapper
         _ => "Rabatt",
     };
 
-    /// <summary>The first non-blank exemption reason the user entered, when the rule needs one.</summary>
+    /// <summary>The exemption reason the user entered on the line, when the rule needs one.</summary>
     private static string? ExemptionReasonFor(InvoiceLine line, VatRule rule)
     {
         if (!rule.RequiresExemptionReasonText)
